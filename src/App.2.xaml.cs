@@ -11,12 +11,4 @@ public partial class App : Application
 
 	}
 
-	/// <summary>
-	/// MAUI calls this for each window, and each call builds a new AppShell.
-	/// </summary>
-	protected override Window CreateWindow(IActivationState? activationState)
-	{
-		return new Window(new AppShell());
-	}
-
 }

@@ -38,6 +38,9 @@ public partial class App : Application
         // Monitoring starts when the app is constructed, before any window is created.
         usbService.StartMonitor();
     }
+    /// <summary>
+    /// MAUI calls this for each window, and each call builds a new AppShell.
+    /// </summary>
     protected override Window CreateWindow(IActivationState? activationState)
     {
         return new Window(new AppShell());

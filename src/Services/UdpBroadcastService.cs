@@ -7,6 +7,7 @@ namespace CoSApp.Services
 	public class UdpBroadcastService
 	{
 		public int Port { get; set; } = 5000;
+		public IPAddress Address { get; set; } = IPAddress.Broadcast;
 
 		/// <summary>
 		/// 문자열 데이터를 브로드캐스트 전송
@@ -18,7 +19,7 @@ namespace CoSApp.Services
 
 			var bytes = Encoding.UTF8.GetBytes(msg);
 
-			var endpoint = new IPEndPoint(IPAddress.Broadcast, Port);
+			var endpoint = new IPEndPoint(Address, Port);
 
 			await client.SendAsync(bytes, bytes.Length, endpoint);
 		}
