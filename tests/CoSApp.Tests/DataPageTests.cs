@@ -12,6 +12,7 @@ public class DataPageTests : IDisposable
     {
         page = TheApp.Open<DataPage>("DatPage");
         TheApp.Eventually(() => TheApp.Text(page, "DataEntry8") == "50", "the settings");
+        Thread.Sleep(300);   // the read sets the map picker, which may send that map and read again
     }
 
     public void Dispose() => TheApp.Close();

@@ -24,14 +24,21 @@ public class StartFirst : ITestCollectionOrderer
 public static class TheApp
 {
     public static readonly string Folder = Directory.CreateTempSubdirectory("cosapp").FullName;
+    public static readonly string Data = Path.Combine(Folder, "data");
     public static readonly Recorder Output = new();
     private static readonly Lazy<MainPage> mainPage = new(() =>
     {
-        Environment.SetEnvironmentVariable("COSA_PORT", Path.Combine(Folder, "cosa"));
-        Environment.SetEnvironmentVariable("COSA_DATA", Path.Combine(Folder, "data"));
         Console.SetOut(Output);
         return AndroidHost.Start();
     });
+
+    static TheApp()
+    {
+        // The tests block pool threads while they wait; the app's loops must not wait for more.
+        ThreadPool.SetMinThreads(32, 32);
+        Environment.SetEnvironmentVariable("COSA_PORT", Path.Combine(Folder, "cosa"));
+        Environment.SetEnvironmentVariable("COSA_DATA", Data);
+    }
 
     public static MainPage MainPage => mainPage.Value;
 
