@@ -1,0 +1,40 @@
+using CoSApp.Controls;
+using Xunit;
+
+namespace CoSApp.Tests;
+
+public class ControlsTests
+{
+    [Fact]
+    public void ConverterGoesFromGreenThroughYellowToRed()
+    {
+        var converter = new ValueToColorConverter();
+        Color Convert(object value) => (Color)converter.Convert(value, typeof(Color), null, null);
+        Assert.Equal(Color.FromRgb(0, 255, 0), Convert(1));
+        Assert.Equal(Color.FromRgb(255, 255, 0), Convert(128));
+        Assert.Equal(Color.FromRgb(255, 0, 0), Convert(255));
+        Assert.Equal(Colors.Transparent, Convert(12.5));
+    }
+
+    [Fact]
+    public void VerticalSliderMovesItsThumbWithValueAndTakesValueFromADrag()
+    {
+        var slider = new VerticalSlider { Minimum = 0, Maximum = 100 };
+        var thumb = slider.FindByName<BoxView>("Thumb");
+        var touch = slider.FindByName<BoxView>("TouchLayer");
+        thumb.Layout(new Rect(0, 0, 30, 20));
+        slider.Layout(new Rect(0, 0, 40, 220));
+
+        slider.Value = 25;
+        Assert.Equal(150, thumb.TranslationY);
+
+        var pan = (IPanGestureController)touch.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
+        pan.SendPanStarted(touch, 1);
+        pan.SendPan(touch, 0, -100, 1);
+        Assert.Equal((50.0, 75.0), (thumb.TranslationY, slider.Value));
+        pan.SendPan(touch, 0, -500, 1);
+        Assert.Equal((0.0, 100.0), (thumb.TranslationY, slider.Value));
+        pan.SendPan(touch, 0, 500, 1);
+        Assert.Equal((200.0, 0.0), (thumb.TranslationY, slider.Value));
+    }
+}
