@@ -90,13 +90,13 @@ namespace CoSAclass
                 end.Points.Add(new ScatterPoint(TRAVEL, endLevel));
             model.Subtitle = $"Hrs {hrs}";
 
+            // MapPage has no time plot: its modelTime has no series.
             int[] values = { abs, outValue, trigC };
-            for (int i = 0; i < values.Length; i++)
+            foreach (var (series, value) in modelTime.Series.Cast<LineSeries>().Zip(values))
             {
-                var points = ((LineSeries)modelTime.Series[i]).Points;
-                points.Add(new DataPoint(sample, values[i]));
-                if (points.Count > SAMPLES)
-                    points.RemoveAt(0);
+                series.Points.Add(new DataPoint(sample, value));
+                if (series.Points.Count > SAMPLES)
+                    series.Points.RemoveAt(0);
             }
             sample++;
         }

@@ -99,6 +99,8 @@ public sealed class Controller : IDisposable
     public const string Frame = "<S>;0512;0001;0002;0300;00001234;0001;0120;0040;0030;100;0000;<E>";
 
     private static Controller plugged;
+
+    static Controller() => AppDomain.CurrentDomain.ProcessExit += (s, e) => plugged?.Dispose();
     private readonly string banner;
     private readonly Process socat;
     private readonly FileStream input, output;
