@@ -6,7 +6,7 @@ namespace CoSApp;
 
 public static class AndroidHost
 {
-    private static Shell shell;
+    private static Shell? shell;
 
     /// <summary>Starts the app once and returns the page that Shell shows first.</summary>
     public static MainPage Start()
@@ -23,13 +23,14 @@ public static class AndroidHost
                 window.Handler = new WindowHandler(context);
                 ((IWindow)window).Created();
                 ((IWindow)window).Activated();
-                shell = (Shell)window.Page;
-                shell.Navigated += (s, e) => Console.WriteLine("Page: " + shell.CurrentPage.GetType().Name);
-                ((IShellContentController)shell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
+                var appShell = (Shell)window.Page!;
+                appShell.Navigated += (s, e) => Console.WriteLine("Page: " + appShell.CurrentPage.GetType().Name);
+                ((IShellContentController)appShell.CurrentItem.CurrentItem.CurrentItem).GetOrCreateContent();
+                shell = appShell;
                 return Task.CompletedTask;
             }).Wait();
         }
-        return (MainPage)shell.CurrentPage;
+        return (MainPage)shell!.CurrentPage;
     }
 
     public static void Main()
@@ -41,19 +42,19 @@ public static class AndroidHost
     /// <summary>Carries the MauiContext from which Shell creates its pages.</summary>
     private class WindowHandler(IMauiContext context) : IElementHandler
     {
-        public object PlatformView => null;
-        public IElement VirtualView { get; private set; }
+        public object? PlatformView => null;
+        public IElement? VirtualView { get; private set; }
         public IMauiContext MauiContext => context;
         public void SetMauiContext(IMauiContext mauiContext) { }
         public void SetVirtualView(IElement view) => VirtualView = view;
         public void UpdateValue(string property) { }
-        public void Invoke(string command, object args = null) { }
+        public void Invoke(string command, object? args = null) { }
         public void DisconnectHandler() { }
     }
 
     private class HostDispatcherProvider : IDispatcherProvider, IDispatcher
     {
-        public IDispatcher GetForCurrentThread() => this;
+        public IDispatcher? GetForCurrentThread() => this;
         public bool IsDispatchRequired => !MainThread.IsMainThread;
         public bool Dispatch(Action action)
         {

@@ -76,7 +76,7 @@ namespace Microsoft.Maui.ApplicationModel.DataTransfer
     {
         public static Task RequestAsync(ShareFileRequest request)
         {
-            Console.WriteLine($"Share: {request.Title}: {request.File.FullPath}");
+            Console.WriteLine($"Share: {request.Title}: {request.File!.FullPath}");
             return Task.CompletedTask;
         }
     }
