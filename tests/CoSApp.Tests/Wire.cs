@@ -68,8 +68,6 @@ public static class TheApp
 
     public static void Close() => OnMain(() => MainPage.Navigation.PopAsync());
 
-    public static T Find<T>(Element page, string name) where T : Element => OnMain(() => page.FindByName<T>(name));
-
     public static string Text(Element page, string name) => OnMain(() => page.FindByName<InputView>(name).Text);
 }
 
