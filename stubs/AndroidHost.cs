@@ -1,6 +1,5 @@
 // Stand-in for the Android host: what Android and MAUI's platform do before the first page shows.
 // It starts the app on a main thread of its own and prints each page that Shell shows.
-using Microsoft.Maui.Handlers;
 
 namespace CoSApp;
 

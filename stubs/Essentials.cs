@@ -13,11 +13,9 @@ namespace Microsoft.Maui.ApplicationModel
 
         public static bool IsMainThread => Thread.CurrentThread == thread;
 
-        /// <summary>Starts the main thread once; it runs until the process ends.</summary>
+        /// <summary>Starts the main thread; it runs until the process ends.</summary>
         internal static void Start()
         {
-            if (thread != null)
-                return;
             thread = new Thread(() =>
             {
                 foreach (var action in queue.GetConsumingEnumerable())
