@@ -9,6 +9,10 @@ namespace CoSApp
     public static class AndroidSpeak
     {
         private static TextToSpeech tts;
+        /// <summary>
+        /// What is asked while the engine starts; null once OnInit has said it is ready.
+        /// </summary>
+        private static List<Action>? waiting;
 
         /// <summary>
         /// Rate and pitch are set on the shared engine on every call. QueueMode.Add queues text
@@ -18,12 +22,29 @@ namespace CoSApp
         {
             if (tts == null)
             {
-                tts = new TextToSpeech(Android.App.Application.Context, null);
+                // The engine starts asynchronously and drops what it is given before then.
+                waiting = new List<Action>();
+                tts = new TextToSpeech(Android.App.Application.Context, new InitListener());
+            }
+            if (waiting != null)
+            {
+                waiting.Add(() => Speak(text, speed, pitch));
+                return;
             }
 
             tts.SetSpeechRate(speed);   // <--- CONTROLLO VELOCITÀ
             tts.SetPitch(pitch);        // opzionale
             tts.Speak(text, QueueMode.Add, null, null);
+        }
+
+        private class InitListener : Java.Lang.Object, TextToSpeech.IOnInitListener
+        {
+            public void OnInit(OperationResult status)
+            {
+                var texts = waiting;
+                waiting = null;
+                texts?.ForEach(speak => speak());
+            }
         }
 
     }

@@ -1,6 +1,8 @@
 // Stand-in for the Android API that the app calls (Mono.Android is only there with the Android
 // workload, which these machines lack). Toast and speech print their text to standard output,
-// one line each; the namespaces that the app only imports are declared empty.
+// one line each; the namespaces that the app only imports are declared empty. As on Android, the
+// speech engine is ready only once it has told its listener on the main thread, and drops text
+// given before then.
 using Android.Content;
 using Android.OS;
 
@@ -42,21 +44,35 @@ namespace Android.Speech.Tts
 {
     public enum QueueMode { Flush, Add }
 
+    public enum OperationResult { Error = -1, Success = 0 }
+
     public class TextToSpeech
     {
-        public interface IOnInitListener { }
+        public interface IOnInitListener
+        {
+            void OnInit(OperationResult status);
+        }
 
         private float rate = 1.0f;
         private float pitch = 1.0f;
+        private bool ready;
 
-        public TextToSpeech(Context context, IOnInitListener? listener) { }
+        public TextToSpeech(Context context, IOnInitListener? listener)
+            => Microsoft.Maui.ApplicationModel.MainThread.Post(() =>
+            {
+                ready = true;
+                listener?.OnInit(OperationResult.Success);
+            });
 
         public void SetSpeechRate(float speechRate) => rate = speechRate;
 
         public void SetPitch(float pitch) => this.pitch = pitch;
 
         public void Speak(string text, QueueMode queueMode, Bundle? parameters, string? utteranceId)
-            => Console.WriteLine(FormattableString.Invariant($"Speak (rate {rate}, pitch {pitch}): {text}"));
+        {
+            if (ready)
+                Console.WriteLine(FormattableString.Invariant($"Speak (rate {rate}, pitch {pitch}): {text}"));
+        }
     }
 }
 
@@ -81,4 +97,7 @@ namespace Android.Hardware.Usb
 namespace Android.Hardware.Biometrics { }
 namespace Android.Provider { }
 namespace Android.Views { }
-namespace Java.Lang { }
+namespace Java.Lang
+{
+    public class Object { }
+}

@@ -105,9 +105,8 @@ namespace CoSAclass
                     Env.SpLine2 = Convert.ToInt16(TMPdat[8]);
                     Env.SpLine3 = Convert.ToInt16(TMPdat[9]);
                     Env.SpLine4 = Convert.ToInt16(TMPdat[10]);
-                    // float.Parse uses the current culture, so the decimal separator the device
-                    // sends must match it.
-                    Env.SpTot = float.Parse(TMPdat[11]);
+                    // The device sends a dot as its decimal separator, whatever the phone's locale.
+                    Env.SpTot = float.Parse(TMPdat[11], System.Globalization.CultureInfo.InvariantCulture);
 
                     //additional parameter from new release
                     if (TMPdat.Length > 17)

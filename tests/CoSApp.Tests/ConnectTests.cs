@@ -25,6 +25,14 @@ public class ConnectTests
     }
 
     [Fact]
+    public void StopBeforeAnyDeviceWasOpenedResetsTheState()
+    {
+        var service = new Platforms.Android.UsbService();
+        service.StopMonitor();
+        Assert.Equal((0, ""), (service.IsConnected, service.FwVer));
+    }
+
+    [Fact]
     public void UnplugClearsTheFirmware()
     {
         Controller.Plug(Controller.Base).Dispose();

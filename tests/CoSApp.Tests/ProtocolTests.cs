@@ -1,3 +1,4 @@
+using System.Globalization;
 using CoSAclass;
 using Xunit;
 
@@ -35,6 +36,22 @@ public class ProtocolTests
         var env = protocol.Env;
         Assert.Equal((100, 900, 2, 3, 100, 120, 140, 160, 1.5f), (env.ThsMin, env.ThsMax, env.IIRcoef, env.CurveMap, env.SpLine1, env.SpLine2, env.SpLine3, env.SpLine4, env.SpTot));
         Assert.Equal((dispMode, responce, initialForce, fwRev), (env.DispMode, env.Responce, env.InitialForce, env.FwRev));
+    }
+
+    [Fact]
+    public void SettingsReadTheSameWhereTheLocaleHasADecimalComma()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("it-IT");
+        try
+        {
+            Assert.Equal(3, protocol.GetData(Controller.Settings + "\r\n"));
+            Assert.Equal(1.5f, protocol.Env.SpTot);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Theory]

@@ -10,7 +10,9 @@ using Xunit.Sdk;
 
 namespace CoSApp.Tests;
 
-/// <summary>Runs StartTests first: it needs the app as it starts, with nothing plugged.</summary>
+/// <summary>
+/// Runs StartTests first: it needs the app as it starts, with nothing plugged and nothing spoken yet.
+/// </summary>
 public class StartFirst : ITestCollectionOrderer
 {
     public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
@@ -66,7 +68,15 @@ public static class TheApp
         return (T)OnMain(() => MainPage.Navigation.NavigationStack.Last());
     }
 
-    public static void Close() => OnMain(() => MainPage.Navigation.PopAsync());
+    public static void Close() => OnMain(() => MainPage.Navigation.PopAsync()).Wait();
+
+    /// <summary>Covers the page on top with another one for a moment, and goes back to it.</summary>
+    public static void AwayAndBack()
+    {
+        OnMain(() => MainPage.Navigation.PushAsync(new ContentPage())).Wait();
+        Thread.Sleep(100);
+        Close();
+    }
 
     public static string Text(Element page, string name) => OnMain(() => page.FindByName<InputView>(name).Text);
 }

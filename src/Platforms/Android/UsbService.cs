@@ -32,10 +32,10 @@ namespace CoSApp.Platforms.Android
 
 		public List<UsbDeviceInfo> GetUsbDeviceInfos()
 		{
-			var list = UsbManagerHelper.GetAllUsbDevices();
-			// Returns an empty list unless a CH340 is attached; when one is, every attached device
-			// is returned and permission is requested for each.
-			if (list.FirstOrDefault(d => d.VendorId == CH340_VID && d.ProductId == CH340_PID) == null)
+			var list = UsbManagerHelper.GetAllUsbDevices().Where(d => d.VendorId == CH340_VID && d.ProductId == CH340_PID).ToList();
+			// Returns the attached CH340s only, an empty list when there is none; permission is
+			// requested for each of them.
+			if (list.FirstOrDefault() == null)
 				return new List<UsbDeviceInfo>();
 
 			foreach (var d in list)
@@ -60,6 +60,8 @@ namespace CoSApp.Platforms.Android
 
 		public void Open(int deviceId, int baudRate, byte dataBits, byte stopBits, byte parity)
 		{
+			// A driver still open from an earlier try is closed before it is replaced.
+			usbDriver?.Close();
 			usbDriver = UsbDriverFactory.CreateUsbDriver(deviceId);
 			// The byte values are cast straight to the library enums, so callers must pass the
 			// library's numeric values.
@@ -148,10 +150,10 @@ namespace CoSApp.Platforms.Android
 								if (IsConnected != 2)
 									Open(devs[0].DeviceId, 115200, 8, 1, 0);
 
-								// The state only leaves 0 on a matching banner. Each round sends
-								// help up to three times, reads 20 ms later, and waits 50 ms
-								// between tries.
-								while (IsConnected == 0)
+								// The state only leaves 0 on a matching banner, unless the monitor
+								// is stopped or the device goes. Each round sends help up to three
+								// times, reads 20 ms later, and waits 50 ms between tries.
+								while (IsConnected == 0 && !token.IsCancellationRequested && IsConnection())
 								{
 									int retryCnt = 0;
 									while (retryCnt < 3)
@@ -262,7 +264,7 @@ namespace CoSApp.Platforms.Android
 			_monitorTask = null;
 
 			// 상태 초기화
-			Close();
+			usbDriver?.Close();
 			IsConnected = 0;
 			FwVer = "";
 		}
