@@ -24,39 +24,6 @@ public partial class DataPage : ContentPage
         this.InitializeComponent();
         this.BindingContext = Envi.Env;
         _usbService = usbService;
-        _usbService.UsbConnectionChanged += OnUsbConnectionChanged;
-        // Background poll loop. It reads only while the connection is validated, marks isReading
-        // around each handled chunk, and keeps running until endLoop is set when the page
-        // disappears.
-        Task.Run(async () =>
-            {
-                int cnt = 0;
-                byte[] data;
-                do
-                {
-                    if (_usbService.ConnectionValidated())
-                    {
-                        try
-                        {
-                            data = usbService.Receive();
-                            if (data != null && data.Length > 0)
-                            {
-                                isReading = true;
-                                OnMessageReceived(Encoding.ASCII.GetString(data));
-                                OutDebug($"{cnt} DBG: {Encoding.ASCII.GetString(data)}\r\n");
-                                cnt++;
-                            }
-                        }catch (Exception e)
-                        {
-                            DisplayAlert("Error", e.Message, "OK");
-                        }
-                        await Task.Delay(2);
-                        isReading = false;
-                    }
-                } while (!endLoop);
-                return ;
-            }
-    );
 
 
     }
@@ -96,7 +63,7 @@ public partial class DataPage : ContentPage
         {
             int index = receivedBuffer.IndexOf('\n');
             string line = receivedBuffer.Substring(0, index);
-            line.Trim();
+            line = line.Trim();
             receivedBuffer = receivedBuffer.Substring(index + 1);
             // A GetData result other than 1 makes the form refresh on the main thread, because
             // control properties must be set there.
@@ -111,8 +78,10 @@ public partial class DataPage : ContentPage
     }
     private void UpdateCfg()
     {
-
+        // The map the device reports is no choice of the user's, so it is not sent back.
+        comboBoxPicker.SelectedIndexChanged -= PickerSelChange;
         comboBoxPicker.SelectedIndex = Envi.Env.CurveMap;
+        comboBoxPicker.SelectedIndexChanged += PickerSelChange;
         comboBoxPicker2.SelectedIndex = Envi.Env.Responce;
         comboBoxPicker3.SelectedIndex = Envi.Env.DispMode;
         comboDrag.SelectedIndex = Envi.Env.IIRcoef;
@@ -164,19 +133,19 @@ public partial class DataPage : ContentPage
             }
 
             // InitialForce is clamped to 30..75 before sending, and the clamped value is stored
-            // back into Env. Int16.Parse throws on empty or non-numeric text, and also on values
-            // outside the Int16 range.
-            if (Int16.Parse(DataEntry8.Text)>75)
+            // back into Env. Text that is no whole number keeps the InitialForce that Env holds.
+            int force = int.TryParse(DataEntry8.Text, out int typed) ? typed : Envi.Env.InitialForce;
+            if (force>75)
             {
                 Envi.Env.InitialForce = 75;
             }
-            else if (Int16.Parse(DataEntry8.Text) < 30)
+            else if (force < 30)
             {
                 Envi.Env.InitialForce = 30;
             }
             else
             {
-                Envi.Env.InitialForce = Int16.Parse(DataEntry8.Text);
+                Envi.Env.InitialForce = force;
             }
             cmdTx = cmdTx + $"{Envi.Env.InitialForce.ToString("D4")};" + "\r\n";
             tBuffer = Encoding.UTF8.GetBytes(cmdTx);
@@ -191,6 +160,40 @@ public partial class DataPage : ContentPage
     protected override  void OnAppearing()
     {
         base.OnAppearing();
+        _usbService.UsbConnectionChanged += OnUsbConnectionChanged;
+        endLoop = false;
+        // Background poll loop. It reads only while the connection is validated, marks isReading
+        // around each handled chunk, and keeps running until endLoop is set when the page
+        // disappears; it starts again each time the page appears.
+        Task.Run(async () =>
+            {
+                int cnt = 0;
+                byte[] data;
+                do
+                {
+                    if (_usbService.ConnectionValidated())
+                    {
+                        try
+                        {
+                            data = _usbService.Receive();
+                            if (data != null && data.Length > 0)
+                            {
+                                isReading = true;
+                                OnMessageReceived(Encoding.ASCII.GetString(data));
+                                OutDebug($"{cnt} DBG: {Encoding.ASCII.GetString(data)}\r\n");
+                                cnt++;
+                            }
+                        }catch (Exception e)
+                        {
+                            MainThread.BeginInvokeOnMainThread(() => DisplayAlert("Error", e.Message, "OK"));
+                        }
+                        await Task.Delay(2);
+                        isReading = false;
+                    }
+                } while (!endLoop);
+                return ;
+            }
+    );
         _ = InitAsync();
 
     }
@@ -216,8 +219,9 @@ public partial class DataPage : ContentPage
 
     private void PickerSelChange(object sender, EventArgs e)
     {
-        // While the receive loop is handling data, UpdateCfg can set the map picker from device
-        // data. Skipping here keeps that device echo from being sent back as a new map command.
+        // UpdateCfg sets the map picker from device data with this handler detached, so that
+        // device echo is not sent back as a new map command. A change made while the receive loop
+        // is handling data is skipped too.
         if (isReading)
             return;
         if (_usbService.ConnectionValidated())

@@ -22,11 +22,17 @@ public partial class MapPage : ContentPage
         BindingContext = LocalParam;
 
         _usbService = usbService;
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
 
         _usbService.UsbConnectionChanged += OnUsbConnectionChanged;
 
-        // Background polling loop: it runs until OnDisappearing sets endLoop. While the connection
-        // is not validated it spins without any delay.
+        endLoop = false;
+        // Background polling loop: it runs until OnDisappearing sets endLoop, and starts again each
+        // time the page appears. While the connection is not validated it spins without any delay.
         Task.Run(async () =>
         {
             do
@@ -35,7 +41,7 @@ public partial class MapPage : ContentPage
                 {
                     try
                     {
-                        byte[] data = usbService.Receive();
+                        byte[] data = _usbService.Receive();
                         if (data is { Length: > 0 })
                         {
                             OnMessageReceived(Encoding.ASCII.GetString(data));
@@ -43,20 +49,15 @@ public partial class MapPage : ContentPage
                     }
                     catch (Exception ex)
                     {
-                        // This runs off the UI thread and the alert task is discarded, so a
-                        // receive failure shows an alert and the loop keeps polling.
-                        _ = DisplayAlert("Error", ex.Message, "OK");
+                        // This runs off the UI thread, so the alert is shown from the main thread
+                        // and its task is discarded: the loop keeps polling.
+                        MainThread.BeginInvokeOnMainThread(() => _ = DisplayAlert("Error", ex.Message, "OK"));
                     }
 
                     await Task.Delay(2);
                 }
             } while (!endLoop);
         });
-    }
-
-    protected override void OnAppearing()
-    {
-        base.OnAppearing();
 
         // The plot model is rebuilt each time the page appears, before the device is asked for a
         // fresh "getsys" snapshot.
@@ -126,7 +127,10 @@ public partial class MapPage : ContentPage
                 }
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
+                    // The map the device reports is no choice of the user's, so it is not sent back.
+                    comboBoxPicker.SelectedIndexChanged -= PickerSelChange;
                     comboBoxPicker.SelectedIndex = Envi.Env.CurveMap;
+                    comboBoxPicker.SelectedIndexChanged += PickerSelChange;
                     Refresh();
                 });
             }

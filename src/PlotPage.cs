@@ -40,21 +40,28 @@ public partial class PlotPage : ContentPage
     private const int MAX = 1030;
     private readonly CoSApp.Services.IUsbService _usbService;
 
-    /// <summary>
-    /// Wires the USB status callback and starts a background polling loop that runs until
-    /// OnDisappearing sets endLoop.
-    /// </summary>
     public PlotPage(CoSApp.Services.IUsbService usbService) : base()
     {
         InitializeComponent();
         _usbService = usbService;
-        _usbService.UsbConnectionChanged += OnUsbConnectionChanged;
-        Global.Timems = DateTime.Now.TimeOfDay.TotalMilliseconds;
+        Global.Timems = Environment.TickCount64;
         // Large starting value so the first detected lap always becomes the best.
         Global.Best = 4.29496729e+09;
 
         MinLapDur.Text = LapDetPar.MinTime.ToString();
         Sect.Text = LapDetPar.Tolerance.ToString();
+    }
+
+    /// <summary>
+    /// Wires the USB status callback and starts a background polling loop that runs until
+    /// OnDisappearing sets endLoop. The plot models are created on the main thread before the
+    /// PlotViews get them, and "getsys" is sent only after that.
+    /// </summary>
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        _usbService.UsbConnectionChanged += OnUsbConnectionChanged;
+        endLoop = false;
         // Task periodica
         Task.Run(async () =>
         {
@@ -66,7 +73,7 @@ public partial class PlotPage : ContentPage
                 {
                     try
                     {
-                        byte[] buffer = usbService.Receive();
+                        byte[] buffer = _usbService.Receive();
                         if (buffer != null && buffer.Length > 0)
                         {
                             string data = Encoding.ASCII.GetString(buffer);
@@ -75,23 +82,14 @@ public partial class PlotPage : ContentPage
                     }
                     catch (Exception ex)
                     {
-                        // This runs on a worker thread and the returned task is not awaited, so
-                        // the loop keeps polling after an error.
-                        DisplayAlert("Error", ex.Message, "OK");
+                        // This runs on a worker thread, so the alert is shown from the main
+                        // thread and not awaited: the loop keeps polling after an error.
+                        MainThread.BeginInvokeOnMainThread(() => DisplayAlert("Error", ex.Message, "OK"));
                     }
                 }
                 await Task.Delay(2);
             } while (!endLoop);
         });
-    }
-
-    /// <summary>
-    /// The plot models are created on the main thread before the PlotViews get them, and "getsys"
-    /// is sent only after that.
-    /// </summary>
-    protected override void OnAppearing()
-    {
-        base.OnAppearing();
         SectTrackInit();
 
         MainThread.BeginInvokeOnMainThread(() =>
@@ -426,7 +424,7 @@ public partial class PlotPage : ContentPage
             LapDetPar.TMax[0] = 0;
             LapDetPar.TMax[1] = 0;
             LapDetPar.TMid[0] = 0;
-            Global.Timems = DateTime.Now.TimeOfDay.TotalMilliseconds;
+            Global.Timems = Environment.TickCount64;
             Global.Best = 4.29496729e+09;
             Global.Laps = 0;
             TotalMid = 0;
@@ -541,11 +539,11 @@ public partial class PlotPage : ContentPage
             if (ProcessData == true)
             {
                 // passaggio della curva rilevato !
-                double diff = DateTime.Now.TimeOfDay.TotalMilliseconds - Global.Timems;
+                double diff = Environment.TickCount64 - Global.Timems;
 
                 if (diff >= LapDetPar.MinTime)
                 {
-                    Global.Timems = DateTime.Now.TimeOfDay.TotalMilliseconds;
+                    Global.Timems = Environment.TickCount64;
                     Global.Laps++;
                     if (diff < Global.Best)
                     {
@@ -630,7 +628,7 @@ public partial class PlotPage : ContentPage
                 break;
             case LearningSect.SecondRect:
                 // second fast rectilinear part
-                if (splits.Length > 1 && long.TryParse(splits[1], out longVal) == true)
+                if ((TimeEvent.StartsWith("SM;") == true) && splits.Length > 1 && long.TryParse(splits[1], out longVal) == true)
                 {
                     ProcessData = matchDuration(LapDetPar.TMax[1], longVal);
                     if (LapDetPar.TMax[1] == 0)
@@ -644,14 +642,14 @@ public partial class PlotPage : ContentPage
                     if (ProcessData == true)
                     {
                         LastMax[1] = longVal;
-                        OutAI("ma1: " + LapDetPar.TMax[0].ToString() + " - " + LastMax[0].ToString() + "\r\n", false);
+                        OutAI("ma1: " + LapDetPar.TMax[1].ToString() + " - " + LastMax[1].ToString() + "\r\n", false);
                         // passaggio della curva rilevato !
-                        double diff = DateTime.Now.TimeOfDay.TotalMilliseconds - Global.Timems;
+                        double diff = Environment.TickCount64 - Global.Timems;
                         // If too little time has passed since the last lap, this straight is tried
                         // as a new first straight instead, which restarts the cycle.
                         if (diff >= LapDetPar.MinTime)
                         {
-                            Global.Timems = DateTime.Now.TimeOfDay.TotalMilliseconds;
+                            Global.Timems = Environment.TickCount64;
                             Global.Laps++;
                             if (diff < Global.Best)
                             {

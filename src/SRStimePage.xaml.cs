@@ -10,7 +10,7 @@ namespace CoSApp;
 public partial class SRStimePage : ContentPage
 {
     /// <summary>
-    /// Listens on port 5000 from construction; the page never restarts it after OnDisappearing
+    /// Listens on port 5000 while the page is shown: OnAppearing starts it and OnDisappearing
     /// stops it.
     /// </summary>
     private readonly UdpReceiver _receiver;
@@ -29,7 +29,11 @@ public partial class SRStimePage : ContentPage
 
         _receiver = new UdpReceiver();
         _sender = new UdpBroadcastService();
+    }
 
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
         // The callback runs off the UI thread, so parsing is marshalled to the main thread because
         // it writes Entry text.
         _receiver.Start(5000, (msg) =>
@@ -39,19 +43,13 @@ public partial class SRStimePage : ContentPage
                 CheckAndTranslate(msg);
             });
         });
-    }
-
-    protected override void OnAppearing()
-    {
-        base.OnAppearing();
         _usbService.UsbConnectionChanged += OnUsbConnectionChanged;
     }
 
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
-        // Stops the receiver, but the constructor is the only place that starts it, so coming back
-        // to the page does not listen again.
+        // Stops the receiver; coming back to the page starts it again.
         _receiver.Stop();
         _usbService.UsbConnectionChanged -= OnUsbConnectionChanged;
     }

@@ -12,7 +12,6 @@ public class DataPageTests : IDisposable
     {
         page = TheApp.Open<DataPage>("DatPage");
         TheApp.Eventually(() => TheApp.Text(page, "DataEntry8") == "50", "the settings");
-        Thread.Sleep(300);   // the read sets the map picker, which may send that map and read again
     }
 
     public void Dispose() => TheApp.Close();
@@ -31,25 +30,47 @@ public class DataPageTests : IDisposable
     }
 
     [Fact]
-    public void WriteSendsTheEditedSettingsWithTheInitialForceClamped()
+    public void WriteSendsTheEditedSettingsWithTheInitialForceKeptOrClamped()
     {
         int mark = controller.Received.Count;
         TheApp.OnMain(() =>
         {
-            page.FindByName<Entry>("DataEntry8").Text = "100";
             page.FindByName<Picker>("comboDrag").SelectedIndex = 0;
             page.FindByName<Picker>("comboBoxPicker3").SelectedIndex = 0;
-            page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Write").SendClicked();
         });
-        controller.Expect(mark, "setsys=0100;0900;0004;;0003;0100;0120;0140;0160;0000;0004;0075;");
+        foreach (var force in new[] { "", "100" })
+            TheApp.OnMain(() =>
+            {
+                page.FindByName<Entry>("DataEntry8").Text = force;
+                page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Write").SendClicked();
+            });
+        controller.Expect(mark, "setsys=0100;0900;0004;;0003;0100;0120;0140;0160;0000;0004;0050;",
+            "setsys=0100;0900;0004;;0003;0100;0120;0140;0160;0000;0004;0075;");
     }
 
     [Fact]
-    public void NewMapIsSentThenReadBack()
+    public void NewMapIsSentThenReadBackWithoutSendingTheMapReadBack()
     {
         int mark = controller.Received.Count, output = TheApp.Output.Count;
-        TheApp.OnMain(() => page.FindByName<Picker>("comboBoxPicker").SelectedIndex = 5);
+        TheApp.OnMain(() =>
+        {
+            page.FindByName<Picker>("comboBoxPicker").SelectedIndex = 5;
+            Thread.Sleep(300);   // the main thread is busy when the answer arrives
+        });
         controller.Expect(mark, "set_00=0", "set_04=05", "getsys");
         Assert.Contains("Toast: map changed", TheApp.Output.Since(output));
+
+        TheApp.Eventually(() => Selected("comboBoxPicker") == 3, "the map read back");
+        TheApp.OnMain(() => page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "Read").SendClicked());
+        controller.Expect(mark, "set_04=05", "getsys", "getsys");
+        Assert.DoesNotContain("set_04=03", controller.Received.Skip(mark));
+    }
+
+    [Fact]
+    public void ReadingGoesOnWhenThePageIsShownAgain()
+    {
+        TheApp.OnMain(() => page.FindByName<Entry>("DataEntry1").Text = "1");
+        TheApp.AwayAndBack();
+        TheApp.Eventually(() => TheApp.Text(page, "DataEntry1") == "100", "the settings read again");
     }
 }

@@ -9,12 +9,13 @@ public class MapPageTests : IDisposable
 {
     private readonly Controller controller = Controller.Connected();
     private readonly MapPage page;
+    private readonly int opened;
 
     public MapPageTests()
     {
+        opened = controller.Received.Count;
         page = TheApp.Open<MapPage>("MapPage");
         TheApp.Eventually(() => TheApp.Text(page, "TotSp") == "130%", "the map");
-        Thread.Sleep(300);   // the read sets the map picker, which sends that map and reads again
     }
 
     public void Dispose() => TheApp.Close();
@@ -33,6 +34,7 @@ public class MapPageTests : IDisposable
         int mark = controller.Received.Count;
         TheApp.OnMain(() => page.FindByName<Button>("MapRead").SendClicked());
         controller.Expect(mark, "getsys");
+        Assert.DoesNotContain(controller.Received.Skip(opened), line => line.StartsWith("set_04="));
     }
 
     [Fact]
@@ -66,5 +68,13 @@ public class MapPageTests : IDisposable
         controller.Expect(mark, "set_00=1", "set_00=0", "set_04=06", "getsys");
         Assert.False(TheApp.OnMain(() => page.FindByName<CheckBox>("potCheckBox").IsChecked));
         Assert.Contains("Toast: map changed", TheApp.Output.Since(output));
+    }
+
+    [Fact]
+    public void PollingGoesOnWhenThePageIsShownAgain()
+    {
+        TheApp.AwayAndBack();
+        controller.Send(Controller.Frame);
+        TheApp.Eventually(() => TheApp.Text(page, "DataEntry2") == "90", "the frame");
     }
 }

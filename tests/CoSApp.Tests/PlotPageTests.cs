@@ -85,6 +85,14 @@ public class PlotPageTests : IDisposable
     }
 
     [Fact]
+    public void PollingGoesOnWhenThePageIsShownAgain()
+    {
+        TheApp.AwayAndBack();
+        controller.Send(Controller.Frame);
+        TheApp.Eventually(() => TheApp.Text(page, "DataEntry2") == "90", "the frame");
+    }
+
+    [Fact]
     public void OneZeroOneLearnsStraightBrakeStraightAndAWrongBrakeStartsOver()
     {
         Save("0", "10");
@@ -93,13 +101,21 @@ public class PlotPageTests : IDisposable
             controller.Send(line);
         WaitForLaps("1");
 
-        foreach (var line in new[] { "SM;2000", "SB;1500", "SB;800", "SM;2000" })
+        // A further brake part is no second straight, even one as long as the straight.
+        foreach (var line in new[] { "SM;2000", "SB;800", "SB;2000" })
             controller.Send(line);
         Thread.Sleep(500);
         Assert.Equal("1", TheApp.Text(page, "DataEntry4"));
+        controller.Send("SM;2000");
+        WaitForLaps("2");
+
+        foreach (var line in new[] { "SM;2000", "SB;1500", "SB;800", "SM;2000" })
+            controller.Send(line);
+        Thread.Sleep(500);
+        Assert.Equal("2", TheApp.Text(page, "DataEntry4"));
         controller.Send("SB;800");
         controller.Send("SM;2050");
-        WaitForLaps("2");
+        WaitForLaps("3");
     }
 
     [Fact]

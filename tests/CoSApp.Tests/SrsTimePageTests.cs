@@ -77,6 +77,18 @@ public class SrsTimePageTests(SrsTimePage fixture) : IClassFixture<SrsTimePage>
     }
 
     [Fact]
+    public void LaneTimesArriveWhenThePageIsShownAgain()
+    {
+        TheApp.AwayAndBack();
+        for (int i = 0; i < 50 && TheApp.Text(page, "Tot1") != "21"; i++)
+        {
+            SrsTimePage.Send("L;7;21;1.0;0");
+            Thread.Sleep(100);
+        }
+        Assert.Equal("21", TheApp.Text(page, "Tot1"));
+    }
+
+    [Fact]
     public void SlidersSetTheSpeedAndPitchOfTheTestSample()
     {
         var sliders = TheApp.OnMain(() => page.GetVisualTreeDescendants().OfType<Slider>().ToList());
