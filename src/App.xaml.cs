@@ -25,6 +25,9 @@ public partial class App : Application
 
         TaskScheduler.UnobservedTaskException += async (s, e) =>
         {
+            // Marking the exception observed stops it from being escalated further. It is done
+            // before the first await, while the event is still being raised.
+            e.SetObserved();
             var msg = e.Exception?.ToString() ?? "Unknown task error";
             var page = Application.Current.Windows.FirstOrDefault()?.Page;
             if (page is not null)
@@ -32,8 +35,6 @@ public partial class App : Application
                 {
                     await page.DisplayAlert("Task Exception", msg, "OK");
                 });
-            // Marking the exception observed stops it from being escalated further.
-            e.SetObserved();
         };
         // Monitoring starts when the app is constructed, before any window is created.
         usbService.StartMonitor();

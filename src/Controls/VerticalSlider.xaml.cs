@@ -24,7 +24,6 @@ public partial class VerticalSlider : ContentView
         propertyChanged: (b, o, n) => ((VerticalSlider)b).UpdateBackground());
 
 
-    private double _startValue;
     /// <summary>
     /// Thumb offset captured when a drag starts; the pan's TotalY is cumulative from that start, so
     /// each update adds it to this offset.
@@ -36,10 +35,12 @@ public partial class VerticalSlider : ContentView
         InitializeComponent();
 
         // Runs after InitializeComponent because BackgroundBar is null before it. UpdateThumb
-        // returns early while Height is still 0, so the thumb stays at the top until Value next
-        // changes.
+        // returns early while Height is still 0, so it runs again when the control or its thumb
+        // gets its size.
         UpdateBackground();
         UpdateThumb();
+        SizeChanged += (s, e) => UpdateThumb();
+        Thumb.SizeChanged += (s, e) => UpdateThumb();
         var tap = new TapGestureRecognizer();
         tap.Tapped += OnTapped;
         TouchLayer.GestureRecognizers.Add(tap);
@@ -50,33 +51,10 @@ public partial class VerticalSlider : ContentView
     }
     private void OnTapped(object sender, TappedEventArgs e)
     {
-        var pan = new PanGestureRecognizer();
-
-        pan.PanUpdated += (s, args) =>
-        {
-            if (args.StatusType == GestureStatus.Started)
-            {
-                _startY = Thumb.TranslationY;
-                _startValue = Value;
-            }
-            else if (args.StatusType == GestureStatus.Running)
-            {
-                double trackHeight = Height - Thumb.Height;
-
-                double newY = _startY + args.TotalY;
-                newY = Math.Clamp(newY, 0, trackHeight);
-
-                Thumb.TranslationY = newY;
-
-                // Y grows downward, so the top of the track maps to Maximum. Example: height 220
-                // and thumb 20 give a track of 200; newY 50 gives 0.75, which is 75 on a 0 to 100
-                // range.
-                double percent = 1 - (newY / trackHeight);
-                Value = Minimum + percent * (Maximum - Minimum);
-            }
-        };
-
-        TouchLayer.GestureRecognizers.Add(pan);
+        // A tap moves the thumb to where the track was touched; the pan added once in the
+        // constructor handles drags.
+        if (e.GetPosition(TouchLayer) is Point point)
+            UpdateValueFromY(point.Y);
     }
     private void OnPanUpdated(object sender, PanUpdatedEventArgs e)
     {
@@ -93,6 +71,9 @@ public partial class VerticalSlider : ContentView
             newY = Math.Clamp(newY, 0, trackHeight);
             Thumb.TranslationY = newY;
 
+            // Y grows downward, so the top of the track maps to Maximum. Example: height 220
+            // and thumb 20 give a track of 200; newY 50 gives 0.75, which is 75 on a 0 to 100
+            // range.
             double percent = 1 - (newY / trackHeight);
             Value = Minimum + percent * (Maximum - Minimum);
         }
