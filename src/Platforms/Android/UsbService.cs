@@ -35,7 +35,7 @@ namespace CoSApp.Platforms.Android
 			var list = UsbManagerHelper.GetAllUsbDevices().Where(d => d.VendorId == CH340_VID && d.ProductId == CH340_PID).ToList();
 			// Returns the attached CH340s only, an empty list when there is none; permission is
 			// requested for each of them.
-			if (list.FirstOrDefault() == null)
+			if (list.Count == 0)
 				return new List<UsbDeviceInfo>();
 
 			foreach (var d in list)
