@@ -1,8 +1,4 @@
-using Android.Hardware.Biometrics;
-using Android.Provider;
 using Android.Speech.Tts;
-using Java.Lang;
-using Microsoft.Maui.Storage;
 
 namespace CoSApp
 { 

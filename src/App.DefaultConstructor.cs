@@ -1,5 +1,3 @@
-using Microsoft.Maui.Storage; // Preferences
-
 namespace CoSApp;
 
 public partial class App : Application

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
-using Android.App;
 using Microsoft.Maui.Storage;
 
 namespace CoSApp

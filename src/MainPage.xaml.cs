@@ -1,14 +1,9 @@
 using CoSApp.Services;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
-using Android.Hardware.Usb;
 using Android.Widget;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using OxyPlot;
-using OxyPlot.Maui.Skia;
-using OxyPlot.Series;
-using OxyPlot.Axes;
 
 namespace CoSApp
 {

@@ -2,7 +2,6 @@ namespace CoSApp;
 
 using System.Text;
 using CoSAclass;
-using OxyPlot;
 using CoSApp.Services;
 
 public partial class MapPage : ContentPage

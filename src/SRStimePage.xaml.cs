@@ -1,8 +1,6 @@
 using CoSApp.Services;
 using System;
 using System.Collections.ObjectModel;
-using Android.Speech.Tts;
-using Android.Views;
 
 namespace CoSApp;
 

@@ -1,8 +1,7 @@
 // Stand-in for the Android API that the app calls (Mono.Android is only there with the Android
 // workload, which these machines lack). Toast and speech print their text to standard output,
-// one line each; the namespaces that the app only imports are declared empty. As on Android, the
-// speech engine is ready only once it has told its listener on the main thread, and drops text
-// given before then.
+// one line each. As on Android, the speech engine is ready only once it has told its listener on
+// the main thread, and drops text given before then.
 using Android.Content;
 using Android.OS;
 
@@ -94,9 +93,6 @@ namespace Android.Hardware.Usb
     }
 }
 
-namespace Android.Hardware.Biometrics { }
-namespace Android.Provider { }
-namespace Android.Views { }
 namespace Java.Lang
 {
     public class Object { }

@@ -1,8 +1,3 @@
-using Android.App;
-using Android.Content;
-using Android.Hardware.Usb;
-using Android.OS;
-
 namespace CoSApp.Services
 {
 	/// <summary>

@@ -1,4 +1,3 @@
-using Android.Hardware.Usb;
 using CoSApp.Services;
 using System.Text;
 using UsbSerialForAndroid.Net;
