@@ -6,7 +6,7 @@ using Microsoft.Maui.Storage;
 namespace CoSApp
 {
 
-    public class Variab
+    public class LapTiming
     {
         public int Laps { get; set; } = 0;
         public double Timems { get; set; } = 0;

@@ -22,7 +22,7 @@ public partial class PlotPage : ContentPage
     /// </summary>
     private long[] LastMax = new long[2] { 0, 0 };
     private long[] LastMid = new long[2] { 0, 0 };
-    public Variab Global = new Variab();
+    public LapTiming Timing = new LapTiming();
     private CoSAclass.CoSA_protocol Envi = new CoSAclass.CoSA_protocol();
     private LearningSect LearningSTATE;
     private bool ProcessData = false;
@@ -44,9 +44,9 @@ public partial class PlotPage : ContentPage
     {
         InitializeComponent();
         _usbService = usbService;
-        Global.Timems = Environment.TickCount64;
+        Timing.Timems = Environment.TickCount64;
         // Large starting value so the first detected lap always becomes the best.
-        Global.Best = 4.29496729e+09;
+        Timing.Best = 4.29496729e+09;
 
         MinLapDur.Text = LapDetPar.MinTime.ToString();
         Sect.Text = LapDetPar.Tolerance.ToString();
@@ -235,13 +235,13 @@ public partial class PlotPage : ContentPage
     {
         MainThread.BeginInvokeOnMainThread(() =>
         {
-            if (Pippo.Text.Length > 500)
+            if (DebugTB.Text.Length > 500)
             {
-                Pippo.Text = tmp;
+                DebugTB.Text = tmp;
             }
             else
             {
-                Pippo.Text += tmp;
+                DebugTB.Text += tmp;
             }
         });
     }
@@ -292,10 +292,10 @@ public partial class PlotPage : ContentPage
     /// </summary>
     private void RefreshTime()
     {
-        DataEntry4.Text = $"{Global.Laps}";
-        DataEntry5.Text = MillisecondiToText(Global.Last);
-        DataEntry6.Text = MillisecondiToText(Global.Best);
-        if (Global.Best == Global.Last)
+        DataEntry4.Text = $"{Timing.Laps}";
+        DataEntry5.Text = MillisecondiToText(Timing.Last);
+        DataEntry6.Text = MillisecondiToText(Timing.Best);
+        if (Timing.Best == Timing.Last)
         {
             DataEntry6.BackgroundColor = Colors.Green;
         }
@@ -424,9 +424,9 @@ public partial class PlotPage : ContentPage
             LapDetPar.TMax[0] = 0;
             LapDetPar.TMax[1] = 0;
             LapDetPar.TMid[0] = 0;
-            Global.Timems = Environment.TickCount64;
-            Global.Best = 4.29496729e+09;
-            Global.Laps = 0;
+            Timing.Timems = Environment.TickCount64;
+            Timing.Best = 4.29496729e+09;
+            Timing.Laps = 0;
             TotalMid = 0;
             TotalMax = 0;
             ProcessData = false;
@@ -438,7 +438,7 @@ public partial class PlotPage : ContentPage
                 DataEntry5.Text = "-";
                 DataEntry6.Text = "-";
                 StateM.Text = "";
-                Pippo.Text = "";
+                DebugTB.Text = "";
             });
         }
 
@@ -539,17 +539,17 @@ public partial class PlotPage : ContentPage
             if (ProcessData == true)
             {
                 // passaggio della curva rilevato !
-                double diff = Environment.TickCount64 - Global.Timems;
+                double diff = Environment.TickCount64 - Timing.Timems;
 
                 if (diff >= LapDetPar.MinTime)
                 {
-                    Global.Timems = Environment.TickCount64;
-                    Global.Laps++;
-                    if (diff < Global.Best)
+                    Timing.Timems = Environment.TickCount64;
+                    Timing.Laps++;
+                    if (diff < Timing.Best)
                     {
-                        Global.Best = diff;
+                        Timing.Best = diff;
                     }
-                    Global.Last = diff;
+                    Timing.Last = diff;
 
                     MainThread.BeginInvokeOnMainThread(() =>
                     {
@@ -644,18 +644,18 @@ public partial class PlotPage : ContentPage
                         LastMax[1] = longVal;
                         OutAI("ma1: " + LapDetPar.TMax[1].ToString() + " - " + LastMax[1].ToString() + "\r\n", false);
                         // passaggio della curva rilevato !
-                        double diff = Environment.TickCount64 - Global.Timems;
+                        double diff = Environment.TickCount64 - Timing.Timems;
                         // If too little time has passed since the last lap, this straight is tried
                         // as a new first straight instead, which restarts the cycle.
                         if (diff >= LapDetPar.MinTime)
                         {
-                            Global.Timems = Environment.TickCount64;
-                            Global.Laps++;
-                            if (diff < Global.Best)
+                            Timing.Timems = Environment.TickCount64;
+                            Timing.Laps++;
+                            if (diff < Timing.Best)
                             {
-                                Global.Best = diff;
+                                Timing.Best = diff;
                             }
-                            Global.Last = diff;
+                            Timing.Last = diff;
 
                             MainThread.BeginInvokeOnMainThread(() =>
                             {
