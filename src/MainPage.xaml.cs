@@ -77,8 +77,8 @@ namespace CoSApp
         private void OnDataPageClicked(object sender, EventArgs e)
         {
             // Naviga verso la pagina dei dati
-            var plotPage = new DataPage(_usbService);
-            Navigation.PushAsync(plotPage);
+            var dataPage = new DataPage(_usbService);
+            Navigation.PushAsync(dataPage);
         }
 
         private void OnPlotPageClicked(object sender, EventArgs e)
@@ -90,15 +90,15 @@ namespace CoSApp
         private void OnMapPageClicked(object sender, EventArgs e)
         {
             // Naviga verso la pagina di mappatura
-            var plotPage = new MapPage(_usbService);
-            Navigation.PushAsync(plotPage);
+            var mapPage = new MapPage(_usbService);
+            Navigation.PushAsync(mapPage);
         }
 
         private void OnSRSPageClicked(object sender, EventArgs e)
         {
             // Naviga verso la pagina dei tempi SRS
-            var plotPage = new SRStimePage(_usbService);
-            Navigation.PushAsync(plotPage);
+            var srsPage = new SRStimePage(_usbService);
+            Navigation.PushAsync(srsPage);
         }
 
         /// <summary>

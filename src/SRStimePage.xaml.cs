@@ -146,7 +146,7 @@ public partial class SRStimePage : ContentPage
         }
     }
 
-    void OnSliderDragCompleted(object sender, EventArgs e)
+    void OnSpeedSliderDragCompleted(object sender, EventArgs e)
     {
         Speed.Text = Math.Round(_speechSpeed * 10).ToString();
     }
@@ -165,7 +165,7 @@ public partial class SRStimePage : ContentPage
         Speed.Text = Math.Round(_speechSpeed * 10).ToString();
     }
 
-    private void OnConnectClicked(object sender, EventArgs e)
+    private void OnTestClicked(object sender, EventArgs e)
     {
         string ann = "015";
         // Slicing "015" with [0..2] gives "01", so the test speaks the same pattern as a best lap
