@@ -67,7 +67,7 @@ public partial class DataPage : ContentPage
             receivedBuffer = receivedBuffer.Substring(index + 1);
             // A GetData result other than 1 makes the form refresh on the main thread, because
             // control properties must be set there.
-            if (Envi.GetData(line) != 1)
+            if (Envi.GetData(line) != (int)retOut.retOkNone)
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
                     this.UpdateCfg();

@@ -115,7 +115,7 @@ public partial class MapPage : ContentPage
             // in receivedBuffer until a later chunk completes it. A return of 1 leaves the page
             // untouched, and 3 means the four curve points should be copied into the sliders.
             int ret = Envi.GetData(line);
-            if (ret != 1)
+            if (ret != (int)retOut.retOkNone)
             {
                 if (ret == 3)
                 {

@@ -80,7 +80,7 @@ namespace CoSAclass
                 // double set data or brake current (lower values)
                 else if (Data.StartsWith("SM;") || Data.StartsWith("SB;"))
                 {
-                    dataOut = 6;
+                    dataOut = (int)retOut.retOkEvent;
                 }
                 //System parameter
                 else if (Data.StartsWith("getSys=") )
@@ -199,11 +199,11 @@ namespace CoSAclass
                 else if (Data != "")
                 {
                     Env.Verified = false;
-                    dataOut = 1; ;
+                    dataOut = (int)retOut.retOkNone;
                 }
             }
             catch {
-                dataOut = 1;
+                dataOut = (int)retOut.retOkNone;
             }
             return (dataOut);
         }
