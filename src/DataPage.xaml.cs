@@ -258,9 +258,7 @@ public partial class DataPage : ContentPage
     }
     static void ShowMessage(string msg)
     {
-        String msgt;
-        msgt = msg;
-        Android.Widget.Toast.MakeText(Android.App.Application.Context, msgt, Android.Widget.ToastLength.Short)?.Show();
+        Android.Widget.Toast.MakeText(Android.App.Application.Context, msg, Android.Widget.ToastLength.Short)?.Show();
     }
 
 }

@@ -135,7 +135,7 @@ namespace CoSApp
                 int green = (int)((normalized < 0.5 ? 1.0 : 2.0 - 2.0 * normalized) * 255);
 
                 // Blu sempre a 0
-                int blue = (int)((0.0 + normalized > 1.0 ? 0 : 0) * 255);
+                int blue = 0;
 
                 return Color.FromRgb(red, green, blue);
             }

@@ -451,17 +451,15 @@ public partial class PlotPage : ContentPage
     private void SectTrackInit()
     {
         SecTrackMax.Clear();
-        foreach (var Item in Enumerable.Range(1, MAXSEG).SelectMany(n => new[] {
-            new SectorsTrack { SectName = $"Max {n}", Min = 0, New = 0, Max = 0 }
-        }))
+        foreach (var Item in Enumerable.Range(1, MAXSEG).Select(n =>
+            new SectorsTrack { SectName = $"Max {n}", Min = 0, New = 0, Max = 0 }))
         {
             SecTrackMax.Add(Item);
         }
 
         SecTrackMid.Clear();
-        foreach (var Item in Enumerable.Range(1, MAXSEG).SelectMany(n => new[] {
-            new SectorsTrack { SectName = $"Mid {n}", Min = 0, New = 0, Max = 0 }
-        }))
+        foreach (var Item in Enumerable.Range(1, MAXSEG).Select(n =>
+            new SectorsTrack { SectName = $"Mid {n}", Min = 0, New = 0, Max = 0 }))
         {
             SecTrackMid.Add(Item);
         }

@@ -167,10 +167,8 @@ public partial class SRStimePage : ContentPage
 
     private void OnTestClicked(object sender, EventArgs e)
     {
-        string ann = "015";
-        // Slicing "015" with [0..2] gives "01", so the test speaks the same pattern as a best lap
-        // on another lane.
-        AndroidSpeak.Speak($",  11, {ann[0..2]}, Best", _speechSpeed, _speechPitch);
+        // The test speaks the same pattern as a best lap on another lane.
+        AndroidSpeak.Speak(",  11, 01, Best", _speechSpeed, _speechPitch);
     }
 
     void OnPitchSliderValueChanged(object sender, ValueChangedEventArgs e)

@@ -64,9 +64,7 @@ namespace CoSApp.Platforms.Android
 			usbDriver = UsbDriverFactory.CreateUsbDriver(deviceId);
 			// The byte values are cast straight to the library enums, so callers must pass the
 			// library's numeric values.
-			var sb = (StopBits)stopBits;
-			var p = (Parity)parity;
-			usbDriver.Open(baudRate, dataBits, sb, p);
+			usbDriver.Open(baudRate, dataBits, (StopBits)stopBits, (Parity)parity);
 		}
 
 		/// <summary>
@@ -157,8 +155,7 @@ namespace CoSApp.Platforms.Android
 									int retryCnt = 0;
 									while (retryCnt < 3)
 									{
-										var buf = "help\r\n";
-										Send(Encoding.UTF8.GetBytes(buf));
+										Send(Encoding.UTF8.GetBytes("help\r\n"));
 										await Task.Delay(20);
 										var data = Receive();
 
