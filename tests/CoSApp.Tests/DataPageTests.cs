@@ -10,7 +10,10 @@ public class DataPageTests : IDisposable
 
     public DataPageTests()
     {
+        int opened = controller.Received.Count;
         page = TheApp.Open<DataPage>("DatPage");
+        controller.Expect(opened, "getsys");
+        Controller.Quiet();
         TheApp.Eventually(() => TheApp.Text(page, "DataEntry8") == "50", "the settings");
     }
 

@@ -15,6 +15,8 @@ public class MapPageTests : IDisposable
     {
         opened = controller.Received.Count;
         page = TheApp.Open<MapPage>("MapPage");
+        controller.Expect(opened, "getsys");
+        Controller.Quiet();
         TheApp.Eventually(() => TheApp.Text(page, "TotSp") == "130%", "the map");
     }
 

@@ -68,7 +68,12 @@ public static class TheApp
         return (T)OnMain(() => MainPage.Navigation.NavigationStack.Last());
     }
 
-    public static void Close() => OnMain(() => MainPage.Navigation.PopAsync()).Wait();
+    /// <summary>Goes back once the page has handled what came over the wire.</summary>
+    public static void Close()
+    {
+        Controller.Quiet();
+        OnMain(() => MainPage.Navigation.PopAsync()).Wait();
+    }
 
     /// <summary>Covers the page on top with another one for a moment, and goes back to it.</summary>
     public static void AwayAndBack()
@@ -107,6 +112,7 @@ public sealed class Controller : IDisposable
     public const string Frame = "<S>;0512;0001;0002;0300;00001234;0001;0120;0040;0030;100;0000;<E>";
 
     private static Controller plugged;
+    private static long lastLine;
 
     static Controller() => AppDomain.CurrentDomain.ProcessExit += (s, e) => plugged?.Dispose();
     private readonly string banner;
@@ -132,6 +138,7 @@ public sealed class Controller : IDisposable
                 {
                     lock (received)
                         received.Add(line);
+                    Interlocked.Exchange(ref lastLine, Environment.TickCount64);
                     if (line == "help")
                         Send(banner);
                     else if (line == "getsys")
@@ -167,6 +174,17 @@ public sealed class Controller : IDisposable
         var bytes = Encoding.ASCII.GetBytes(line + "\r\n");
         lock (output)
             output.Write(bytes);
+        Interlocked.Exchange(ref lastLine, Environment.TickCount64);
+    }
+
+    /// <summary>
+    /// Waits, as a person would before the next tap, until no line has crossed the wire for a
+    /// moment and the app's main thread has handled what came over it.
+    /// </summary>
+    public static void Quiet()
+    {
+        TheApp.Eventually(() => Environment.TickCount64 - Interlocked.Read(ref lastLine) > 200, "a quiet wire");
+        TheApp.OnMain(() => { });
     }
 
     /// <summary>Waits for these lines to arrive in this order after the first `from` lines.</summary>
